@@ -4,6 +4,7 @@
 // on its console and prints each CLIENT_* record it receives. It ends when UpgradeUI closes its
 // pipe.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
@@ -41,6 +42,15 @@ namespace GalvorioBus
             SERVICE_BIOS_DL_PERCENT = 2,
             SERVICE_BIOS_DL_FAILED = 3,
             SERVICE_BIOS_UPDATE_OVER = 4,
+        };
+
+        private static readonly Dictionary<string, SERVICE_MESSAGE_TYPE> COMMAND_TYPES = new Dictionary<string, SERVICE_MESSAGE_TYPE>
+        {
+            { "privacy", SERVICE_MESSAGE_TYPE.SERVICE_PRIVACY_NOTICE },
+            { "update", SERVICE_MESSAGE_TYPE.SERVICE_BIOS_UPDATE },
+            { "percent", SERVICE_MESSAGE_TYPE.SERVICE_BIOS_DL_PERCENT },
+            { "fail", SERVICE_MESSAGE_TYPE.SERVICE_BIOS_DL_FAILED },
+            { "over", SERVICE_MESSAGE_TYPE.SERVICE_BIOS_UPDATE_OVER },
         };
 
         static int Main(string[] args)
@@ -102,26 +112,14 @@ namespace GalvorioBus
             {
                 string[] words = line.Trim().Split(new[] { ' ' }, 2);
                 string body = words.Length > 1 ? words[1].Trim() : "";
-                switch (words[0])
+                SERVICE_MESSAGE_TYPE type;
+                if (COMMAND_TYPES.TryGetValue(words[0], out type))
                 {
-                    case "privacy":
-                        WriteRecord(toClient, SERVICE_MESSAGE_TYPE.SERVICE_PRIVACY_NOTICE, body);
-                        break;
-                    case "update":
-                        WriteRecord(toClient, SERVICE_MESSAGE_TYPE.SERVICE_BIOS_UPDATE, body);
-                        break;
-                    case "percent":
-                        WriteRecord(toClient, SERVICE_MESSAGE_TYPE.SERVICE_BIOS_DL_PERCENT, body);
-                        break;
-                    case "fail":
-                        WriteRecord(toClient, SERVICE_MESSAGE_TYPE.SERVICE_BIOS_DL_FAILED, body);
-                        break;
-                    case "over":
-                        WriteRecord(toClient, SERVICE_MESSAGE_TYPE.SERVICE_BIOS_UPDATE_OVER, body);
-                        break;
-                    default:
-                        Console.WriteLine(COMMANDS);
-                        break;
+                    WriteRecord(toClient, type, body);
+                }
+                else
+                {
+                    Console.WriteLine(COMMANDS);
                 }
             }
         }
