@@ -55,7 +55,6 @@ static DWORD WINAPI ReceiveThread(LPVOID parameter)
     Communication_Message message;
     while (!client->stop && TransferAll(client->read, (char *)&message, sizeof(message), FALSE))
     {
-        message.messageBody[SIZE_COUNT - 1] = '\0';
         client->callback(message);
     }
     return 0;
@@ -104,13 +103,10 @@ EXPORT void __cdecl ReleasePipe(HANDLE pipeHandle, HANDLE rcvProcess, int termin
     client->stop = 1;
     if (rcvProcess != NULL)
     {
-        if (GetThreadId(rcvProcess) != GetCurrentThreadId())
+        do
         {
-            do
-            {
-                CancelSynchronousIo(rcvProcess);
-            } while (WaitForSingleObject(rcvProcess, 50) == WAIT_TIMEOUT);
-        }
+            CancelSynchronousIo(rcvProcess);
+        } while (WaitForSingleObject(rcvProcess, 50) == WAIT_TIMEOUT);
         CloseHandle(rcvProcess);
     }
     CloseHandle(client->read);
