@@ -72,6 +72,11 @@ namespace UpgradeUI
         private bool ProcessBoldText(string line,StreamReader agreeRead)
         {
             string[] splitString = line.Split(new Char[] { '[', ']' });
+            if (splitString.Length <= SPLIT_END)
+            {
+                LogHelper.LogError("ProcessBoldText, no ']' in the line.");
+                return false;
+            }
             rtAgreement.AppendText(splitString[SPLIT_BEGIN]);
 
 
@@ -118,8 +123,19 @@ namespace UpgradeUI
         private bool ProcessLinkText(string line)
         {
             string[] splitString = line.Split(new Char[] { '*', '*' });
+            if (splitString.Length <= SPLIT_END)
+            {
+                LogHelper.LogError("ProcessLinkText, no second '*' in the line.");
+                return false;
+            }
             rtAgreementLink.AppendText(splitString[SPLIT_BEGIN]);
             string[] splitLinkString = splitString[SPLIT_MID].Split(new Char[] { '(', ')' });
+            // The part inside the parentheses must be an absolute URI.
+            if (splitLinkString.Length <= SPLIT_MID || !Uri.TryCreate(splitLinkString[SPLIT_MID], UriKind.Absolute, out Uri navigateUri))
+            {
+                LogHelper.LogError("ProcessLinkText, no absolute URI in the line.");
+                return false;
+            }
 
             var rangeOfLinkExact = new TextRange(rtAgreementLink.Document.ContentEnd, rtAgreementLink.Document.ContentEnd);
             if (rangeOfLinkExact == null)
@@ -136,9 +152,7 @@ namespace UpgradeUI
                 return false;
             }
             agreeLink.IsEnabled = true;
-            // The part inside the parentheses must be an absolute URI, because the Uri constructor
-            // throws on anything else.
-            agreeLink.NavigateUri = new Uri(splitLinkString[SPLIT_MID]);
+            agreeLink.NavigateUri = navigateUri;
             if (agreeLink.NavigateUri == null)
             {
                 LogHelper.LogError("agreeLink.NavigateUri new failed.");

@@ -51,8 +51,8 @@ namespace UpgradeUI
             Topmost = true;
             // The window is anchored to the bottom-right of the work area, or bottom-left for RTL.
             // With a 1920x1040 work area and a 420x180 window, Left is 1500 and Top is 860.
-            double left = App.mWndRtlTag ? 0 : System.Windows.SystemParameters.WorkArea.Width - this.Width; //左边界
-            double top = System.Windows.SystemParameters.WorkArea.Height - this.Height; //上边界
+            double left = App.mWndRtlTag ? System.Windows.SystemParameters.WorkArea.Left : System.Windows.SystemParameters.WorkArea.Right - this.Width; //左边界
+            double top = System.Windows.SystemParameters.WorkArea.Bottom - this.Height; //上边界
             Left = left;
             Top = top;
 
@@ -197,8 +197,8 @@ namespace UpgradeUI
                 {
                     this.Width = pge.wnWidth;
                     this.Height = pge.wnHeight;
-                    this.Left = App.mWndRtlTag ? 0 : System.Windows.SystemParameters.WorkArea.Width - this.Width; //左边界;
-                    this.Top = System.Windows.SystemParameters.WorkArea.Height - this.Height; //上边界;
+                    this.Left = App.mWndRtlTag ? System.Windows.SystemParameters.WorkArea.Left : System.Windows.SystemParameters.WorkArea.Right - this.Width; //左边界;
+                    this.Top = System.Windows.SystemParameters.WorkArea.Bottom - this.Height; //上边界;
                     ((Grid)pge.gridControl).Visibility = Visibility.Visible;
                 }
                 else

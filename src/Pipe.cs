@@ -222,14 +222,16 @@ namespace UpgradeUI
         public bool UnInit()
         {
             LogHelper.LogInfo("Enter pipe Uninit.");
-            // This returns false if Init never ran, failed, or registration returned zero. In that
-            // case nothing is released.
+            // This returns false if Init never ran, failed, registration returned zero, or the pipe
+            // was already released. In that case nothing is released.
             if (pipeHandle == IntPtr.Zero || rcvProcess == IntPtr.Zero)
             {
                 LogHelper.LogInfo("Pipe handle is null.");
                 return false;
             }
             ReleasePipe(pipeHandle, rcvProcess, (int)TerminalRole.CLIENT_TERMINAL);
+            pipeHandle = IntPtr.Zero;
+            rcvProcess = IntPtr.Zero;
             LogHelper.LogInfo("Leave pipe Uninit.");
 
             return true;

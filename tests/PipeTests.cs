@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -15,6 +17,28 @@ namespace UpgradeUI.Tests
     {
         private const int MESSAGE_SIZE = 260;
         private const int BODY_OFFSET = 4;
+
+        /// <summary>
+        /// Stands in for the pipe library's ReleasePipe: each release counts up the int that the
+        /// pipe handle points at. Mono looks for Pipe.DLL_PATH beside Pipe's assembly first, so it
+        /// is built there under that name.
+        /// </summary>
+        private const string RELEASE_COUNTER_SOURCE =
+            "void ReleasePipe(int *pipeHandle, void *rcvProcess, int terminalRole) { ++*pipeHandle; }\n";
+
+        /// <summary>
+        /// Mono looks the library up once, when the first Pipe is finalized, so it is built before
+        /// any test makes a Pipe.
+        /// </summary>
+        static PipeTests()
+        {
+            string folder = Path.GetDirectoryName(typeof(Pipe).Assembly.Location);
+            Process gcc = Process.Start(new ProcessStartInfo("gcc", "-shared -fPIC -x c - -o releaseCounter.so") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardInput = true });
+            gcc.StandardInput.Write(RELEASE_COUNTER_SOURCE);
+            gcc.StandardInput.Close();
+            gcc.WaitForExit();
+            File.Copy(Path.Combine(folder, "releaseCounter.so"), Path.Combine(folder, Pipe.DLL_PATH), true);
+        }
 
         private static int Deliver(Pipe pipe, uint type, string body)
         {
@@ -85,6 +109,21 @@ namespace UpgradeUI.Tests
             Assert.False(pipe.PrivaryNoticeClicked());
             Assert.False(pipe.SendClientFailedMsg());
             Assert.False(pipe.SendClientInitOkMsg());
+        }
+
+        [Fact]
+        public void PipeIsReleasedOnlyOnce()
+        {
+            // The count stays allocated: Pipe's finalizer may still reach it.
+            IntPtr releaseCount = Marshal.AllocHGlobal(sizeof(int));
+            Marshal.WriteInt32(releaseCount, 0);
+            Pipe pipe = new Pipe();
+            typeof(Pipe).GetField("pipeHandle", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(pipe, releaseCount);
+            typeof(Pipe).GetField("rcvProcess", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(pipe, new IntPtr(1));
+
+            Assert.True(pipe.UnInit());
+            Assert.False(pipe.UnInit());
+            Assert.Equal(1, Marshal.ReadInt32(releaseCount));
         }
     }
 }
