@@ -62,8 +62,7 @@ namespace UpgradeUI
         /// </summary>
         private bool IsNumber(string value)
         {
-            Regex miReg = new Regex(NUM_PATTERN);
-            return miReg.IsMatch(value);
+            return Regex.IsMatch(value, NUM_PATTERN);
         }
 
         private void OnRecvBiosUpdateProcess(string messageBody)
@@ -192,7 +191,7 @@ namespace UpgradeUI
 
         public string GetParentProcessFilePath()
         {
-            return Marshal.PtrToStringAnsi(GetParentProcessPath()); ;
+            return Marshal.PtrToStringAnsi(GetParentProcessPath());
         }
 
         public bool Init()
@@ -204,7 +203,7 @@ namespace UpgradeUI
             pipeHandle = InitCommunicationPipeClient(App.mClientReadHandle, App.mClientWriteHandle);
             if (pipeHandle == IntPtr.Zero)
             {
-                LogHelper.LogError("InitCommunicationPipeClient " + "failed");
+                LogHelper.LogError("InitCommunicationPipeClient failed");
                 return false;
             }
 
