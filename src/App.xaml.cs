@@ -133,10 +133,9 @@ namespace UpgradeUI
                 {
                     LogHelper.LogInfo("process.Id = " + process.Id + " current.Id = " + current.Id);
                     string localLocation = Assembly.GetExecutingAssembly().Location;
-                    System.Diagnostics.Process localProcess = current;
 
                     // 如果当前程序集路径与当前进程路径相同，则杀死同名的其他进程
-                    if (localLocation.Replace("/", "\\") == localProcess.MainModule.FileName)
+                    if (localLocation.Replace("/", "\\") == current.MainModule.FileName)
                     {
                         LogHelper.LogInfo("Start to kill previous process.");
                         process.Kill();
@@ -163,12 +162,12 @@ namespace UpgradeUI
 
         [DllImport("Kernel32.dll")]
         public static extern int SetDefaultDllDirectories(UInt32 DirectoryFlags);
-        private const UInt32 DLL_CLEAR_FAULT = 0x00000a00;
+        private const UInt32 DLL_SEARCH_APPLICATION_DIR_AND_SYSTEM32 = 0x00000a00;
 
         private void Application_Startup(object sender, StartupEventArgs e)
         {
             // It runs first so the DLL search setting applies to every library loaded afterwards.
-            SetDefaultDllDirectories(DLL_CLEAR_FAULT);
+            SetDefaultDllDirectories(DLL_SEARCH_APPLICATION_DIR_AND_SYSTEM32);
             mIsProcessValid = IsRunningInstanceValid();
             if (e.Args.Length > UI_MULTILANGUAGE_INDEX)
             {
@@ -200,7 +199,7 @@ namespace UpgradeUI
 
             // The process counts as valid only when both pipe handles are non-zero and the
             // instance check passed.
-            mIsProcessValid = (mClientReadHandle == IntPtr.Zero || mClientWriteHandle == IntPtr.Zero || !mIsProcessValid) ? false : true;
+            mIsProcessValid = mClientReadHandle != IntPtr.Zero && mClientWriteHandle != IntPtr.Zero && mIsProcessValid;
             MainWindow mainWindow = new MainWindow();
             if (mainWindow != null)
             {
