@@ -51,10 +51,8 @@ namespace UpgradeUI
             Topmost = true;
             // The window is anchored to the bottom-right of the work area, or bottom-left for RTL.
             // With a 1920x1040 work area and a 420x180 window, Left is 1500 and Top is 860.
-            double left = App.mWndRtlTag ? System.Windows.SystemParameters.WorkArea.Left : System.Windows.SystemParameters.WorkArea.Right - this.Width; //左边界
-            double top = System.Windows.SystemParameters.WorkArea.Bottom - this.Height; //上边界
-            Left = left;
-            Top = top;
+            Left = App.mWndRtlTag ? System.Windows.SystemParameters.WorkArea.Left : System.Windows.SystemParameters.WorkArea.Right - this.Width; //左边界
+            Top = System.Windows.SystemParameters.WorkArea.Bottom - this.Height; //上边界
 
             // The sizes are read from the App statics that IsSupportLanguage may have adjusted
             // during startup.
@@ -88,8 +86,7 @@ namespace UpgradeUI
             Pipe.GetInstance().OnRecvBiosUpdateOverEvent += new Pipe.OnRecvBiosUpdateOverEventHandler(MainWindow_OnRecvBiosUpdateOverEvent);
             Pipe.GetInstance().OnRecvBiosDlFailEvent += new Pipe.OnRecvBiosDlFailEventHandler(MainWindow_OnRecvBiosDlFailEvent);
             Pipe.GetInstance().OnRecvPrivaryNoticeEvent += new Pipe.OnRecvPrivaryNoticeEventHandler(MainWindow_OnRecvPrivaryNoticeEvent);
-            bool flag = Pipe.GetInstance().Init();
-            if (!flag)
+            if (!Pipe.GetInstance().Init())
             {
                 Close();
                 return;
@@ -191,19 +188,19 @@ namespace UpgradeUI
             pbarDownload.Value = 0;
             textPercent.Text = "0%";
 
-            foreach (var pge in pageList)
+            foreach (var pageAttribute in pageList)
             {
-                if (page == pge.page)
+                if (page == pageAttribute.page)
                 {
-                    this.Width = pge.wnWidth;
-                    this.Height = pge.wnHeight;
+                    this.Width = pageAttribute.wnWidth;
+                    this.Height = pageAttribute.wnHeight;
                     this.Left = App.mWndRtlTag ? System.Windows.SystemParameters.WorkArea.Left : System.Windows.SystemParameters.WorkArea.Right - this.Width; //左边界;
                     this.Top = System.Windows.SystemParameters.WorkArea.Bottom - this.Height; //上边界;
-                    ((Grid)pge.gridControl).Visibility = Visibility.Visible;
+                    pageAttribute.gridControl.Visibility = Visibility.Visible;
                 }
                 else
                 {
-                    ((Grid)pge.gridControl).Visibility = Visibility.Collapsed;
+                    pageAttribute.gridControl.Visibility = Visibility.Collapsed;
                 }
             }
 
@@ -300,7 +297,7 @@ namespace UpgradeUI
         struct PageAttribute
         {
             public int page;
-            public object gridControl;
+            public Grid gridControl;
             public double wnWidth;
             public double wnHeight;
         }
