@@ -48,11 +48,11 @@ namespace UpgradeUI
             string fullPath;
             if (App.mLanguage == App.LANGUAGE_ROOT)
             {
-                fullPath = FILE_PATH + App.mLanguage + "_agreement.txt";
+                fullPath = FILE_PATH + App.mLanguage + "_" + FILE_NAME;
             }
             else
             {
-                fullPath = FILE_PATH + App.mArea + "_" + App.mLanguage + "_agreement.txt";
+                fullPath = FILE_PATH + App.mArea + "_" + App.mLanguage + "_" + FILE_NAME;
             }
 
             // PrivacyFailEvent is raised before closing so the main window can report a cancel to
@@ -122,7 +122,7 @@ namespace UpgradeUI
 
         private bool ProcessLinkText(string line)
         {
-            string[] splitString = line.Split(new Char[] { '*', '*' });
+            string[] splitString = line.Split(new Char[] { '*' });
             if (splitString.Length <= SPLIT_END)
             {
                 LogHelper.LogError("ProcessLinkText, no second '*' in the line.");
@@ -248,7 +248,7 @@ namespace UpgradeUI
         {
             // Links always open with the executable at EXPLORE_PATH, not the system default
             // handler.
-            Process.Start(EXPLORE_PATH, e.Uri.AbsoluteUri.ToString());
+            Process.Start(EXPLORE_PATH, e.Uri.AbsoluteUri);
         }
 
         public void SetRTL()
